@@ -1,0 +1,426 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using Ionic.Zip;
+using Newtonsoft.Json;
+using Ixnevia.ExtensionsUpdate.Models;
+using OpenMcdf;
+using IxneVia.BL.Interfaces;
+using IxneVia.Client.CommonUtils;
+using IxneVia.Client.CommonUtils.Logging;
+using IxneVia.Client.CommonUtils.SharedFramework;
+
+namespace Ixnevia.ExtensionsUpdate.Helpers
+{
+	// Token: 0x02000032 RID: 50
+	internal class PackageDiffDownloader
+	{
+		// Token: 0x0600025F RID: 607 RVA: 0x000130A4 File Offset: 0x000112A4
+		public PackageDiffDownloader(PackageFileInfo info,
+			string tragetCacheFilePath,
+			PackageDownloadHelper.OnFileProgressDelegate progressCB,
+			PackageDownloadHelper.OnFileCompleteDelegate completCB,
+			IIxneviaTrackingService trackingService)
+		{
+			this._info = info;
+			this._tragetCacheFilePath = tragetCacheFilePath;
+			this._progressCB = progressCB;
+			this._completCB = completCB;
+			this._trackingService = trackingService;
+		}
+
+		// Token: 0x06000260 RID: 608 RVA: 0x00013108 File Offset: 0x00011308
+		public async Task<bool> TryToDownloadDiff(string cacheFolder)
+		{
+			string packageCachePath = string.Empty;
+			try
+			{
+				#region Parameter Validation
+				if (!IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.IsValid)
+				{
+					_logger.LogWarning("Cannot fing courgette helper", Array.Empty<object>());
+					return false;
+				}
+				packageCachePath = Path.Combine(cacheFolder, this._info.ContainingPackage.PackageID);
+				if (!Directory.Exists(packageCachePath))
+				{
+					_logger.LogWarning(string.Format("No package |{0}| cache folder", this._info.ContainingPackage.PackageID), Array.Empty<object>());
+					return false;
+				}
+				var subFolders = Directory.EnumerateDirectories(packageCachePath);
+
+				string targetVersion = this._info.ContainingPackage.PackageVersion.ToString();
+				PackageVersionsDiffInfo versionDiffData = null;
+				this._info.VersionsDiffs.TryGetValue(targetVersion, out versionDiffData);
+				if (versionDiffData == null)
+				{
+					_logger.LogWarning("No diff info found for package |" + targetVersion + "|", Array.Empty<object>());
+					return false;
+				}
+				#endregion
+
+				foreach (string opkFolderPath in subFolders)
+				{
+					#region Validate OPK
+					string opkVersion = null;
+					PackageDiffInfo packageDiffInfo = null;
+					string existingOPK = null;
+					try
+					{
+						opkVersion = new DirectoryInfo(opkFolderPath).Name;
+						if (!versionDiffData.TryGetValue(opkVersion, out packageDiffInfo))
+						{
+							continue; // no diff data to apply
+						}
+						if (packageDiffInfo == null)
+						{
+							continue;
+						}
+						existingOPK = Path.Combine(opkFolderPath, this._info.FileName);
+						if (!File.Exists(existingOPK))
+						{
+							continue; // no opk to apply diff
+						}
+					}
+					catch
+					{
+						continue;
+					}
+					#endregion
+					bool diffSuccess = await this.DownloadDiffFile(existingOPK, opkVersion, packageDiffInfo);
+					if (!diffSuccess)
+					{
+						_logger.LogWarning("Fail to download and apply diff, download full version", Array.Empty<object>());
+					}
+					return diffSuccess;
+				}
+			}
+			catch(Exception e)
+			{
+				_logger.LogWarningEx("error while download diff version: " + packageCachePath + ". download full version", e);
+			}
+			_logger.LogInfo(string.Format("Cant find cached OPK |{0}| for diff ", this._info.ContainingPackage.PackageID), Array.Empty<object>());
+			return false;
+		}
+
+		// Token: 0x06000261 RID: 609 RVA: 0x0001315C File Offset: 0x0001135C
+		private async Task<bool> DownloadDiffFile(string existingOPK, string fromVersion, PackageDiffInfo diffData)
+		{
+			if (LogHelper.LogVerboseEnabled)
+			{
+				_logger.LogVerbose("Start download delta diff [{0}] for: {1}", diffData.Url, this._info.DownloadUrl, null);
+			}
+			string diffFileName = string.Empty;
+			try
+			{
+				diffFileName = Path.GetFileName(new Uri(diffData.Url).LocalPath);
+			}
+			catch
+			{
+				diffFileName = string.Format("{0}_to_{1}.diff.7z", fromVersion, this._info.ContainingPackage.PackageVersion);
+			}
+			string tempFolder = HelperCommonConfiguration.GenerateTempFolder(null, this._info.ContainingPackage.PackageID + "_diff", true);
+			string dowloadTempPath = Path.Combine(tempFolder, diffFileName);
+			try
+			{
+				DownloadProgressChangedEventHandler localProgressHandler;
+				AsyncCompletedEventHandler localCompletedHandler;
+				bool downloaded = false;
+				using (WebClient client = new WebClient())
+				{
+					localCompletedHandler = null;
+					localProgressHandler = null;
+					localProgressHandler = new DownloadProgressChangedEventHandler(delegate (object sender, DownloadProgressChangedEventArgs e)
+					{
+						this.UpdateProgress((int)((double)e.ProgressPercentage * 0.5));
+					});
+					localCompletedHandler = delegate (object sender, AsyncCompletedEventArgs e)
+					{
+						downloaded = (!e.Cancelled && e.Error == null);
+						client.DownloadFileCompleted -= localCompletedHandler;
+						client.DownloadProgressChanged -= localProgressHandler;
+					};
+					client.DownloadFileCompleted += localCompletedHandler;
+					client.DownloadProgressChanged += localProgressHandler;
+					await client.DownloadFileTaskAsync(diffData.Url, dowloadTempPath);
+				}
+				if (!downloaded)
+				{
+					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DownloadDiffFailure);
+					return false;
+				}
+				return this.ApplyAndVerifyDiff(existingOPK, tempFolder, dowloadTempPath, diffData);
+			}
+			catch (Exception e2)
+			{
+				this.ReportDiffError(PackageDiffDownloader.ErrorCode.DownloadException);
+				_logger.LogErrorEx("Download file error:" + diffData.Url, e2);
+			}
+			finally
+			{
+				try
+				{
+					Directory.Delete(tempFolder, true);
+				}
+				catch
+				{
+				}
+				finally
+				{
+					if (Directory.Exists(tempFolder))
+					{
+						FilesHelper.ForceDeleteDirectory(tempFolder, true, false);
+					}
+				}
+			}
+			return false;
+		}
+
+		// Token: 0x06000262 RID: 610 RVA: 0x000131B8 File Offset: 0x000113B8
+		private bool ApplyAndVerifyDiff(string existingOPK, string tempFolder, string downloadedFile, PackageDiffInfo diffData)
+		{
+			try
+			{
+				this.UpdateProgress(75);
+				if (!PackageDiffDownloader.ValidateDiff(downloadedFile, diffData.Md5))
+				{
+					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileValidationError);
+					return false;
+				}
+				FileInfo diffFileInfo = new FileInfo(downloadedFile);
+				string diffUnZippedFile = string.Empty;
+				if (diffFileInfo.Extension == ".7z" || diffFileInfo.Extension == ".zip")
+				{
+					if (!this.ExtractDiff(downloadedFile, ref diffUnZippedFile))
+					{
+						this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileExtractError);
+						return false;
+					}
+				}
+				else
+				{
+					diffUnZippedFile = downloadedFile;
+					_logger.LogWarning("skip extracting diff file '" + diffFileInfo.Name + "', file was not compressed", Array.Empty<object>());
+				}
+				string unCompressOPK;
+				if (!this.StoreExistingOPKAsUnCompressed(existingOPK, tempFolder, out unCompressOPK))
+				{
+					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileInvalidUncompressedOPKError);
+					return false;
+				}
+				string outputFile = Path.Combine(tempFolder, "uncompressed_newapp.pkg");
+				if (!this.ApplyDiff(unCompressOPK, diffUnZippedFile, outputFile))
+				{
+					this.ReportDiffError(PackageDiffDownloader.ErrorCode.ApplyDiffFailure);
+					return false;
+				}
+				string finalOPKFile = Path.Combine(tempFolder, "app.opk");
+				if (!this.CreateNewOPKFromUnCompressed(outputFile, finalOPKFile, tempFolder))
+				{
+					this.ReportDiffError(PackageDiffDownloader.ErrorCode.CreateOPKFromPackageFailure);
+					return false;
+				}
+				this.UpdateProgress(100);
+				_logger.LogInfo("successfully created file '" + finalOPKFile + "' from diff target: " + this._tragetCacheFilePath, Array.Empty<object>());
+				this._completCB(this._info, this._tragetCacheFilePath, this._info.DownloadUrl, finalOPKFile, new AsyncCompletedEventArgs(null, false, null));
+				return true;
+			}
+			catch (Exception e)
+			{
+				this.ReportDiffError(PackageDiffDownloader.ErrorCode.ApplyDiffException);
+				_logger.LogErrorEx("Apply package diff error: " + this._info.ContainingPackage.PackageID, e);
+			}
+			return false;
+		}
+
+		// Token: 0x06000263 RID: 611 RVA: 0x0001335C File Offset: 0x0001155C
+		private bool ApplyDiff(string existingOPK, string unpackDiffFile, string outputFile)
+		{
+			try
+			{
+				IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiffParams param = new IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiffParams
+				{
+					OutputFileMD5 = this._info.MD5
+				};
+				if (!IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiff(existingOPK, unpackDiffFile, outputFile, param))
+				{
+					return false;
+				}
+				if (!File.Exists(outputFile))
+				{
+					_logger.LogError("Apply diff output file error", Array.Empty<object>());
+					return false;
+				}
+				return true;
+			}
+			catch (Exception e)
+			{
+				_logger.LogErrorEx(string.Format("Apply diff error [{0}, {1}]", existingOPK, unpackDiffFile), e);
+			}
+			return false;
+		}
+
+		// Token: 0x06000264 RID: 612 RVA: 0x000133D8 File Offset: 0x000115D8
+		private bool CreateNewOPKFromUnCompressed(string unCompressOPK, string finalOPKFile, string tempFolder)
+		{
+			try
+			{
+				string opkContentTempFolder = HelperCommonConfiguration.GenerateTempFolder(tempFolder, null, false);
+				OpenMcdf.Utils.ExtractCompoundFileToDirectory(unCompressOPK, opkContentTempFolder, false);
+				FilesHelper.PackZip(finalOPKFile, opkContentTempFolder, true);
+				if (!File.Exists(finalOPKFile))
+				{
+					_logger.LogError(string.Format("Fail creating opk [{0}] file from package [{1} -{2}]", finalOPKFile, this._info.ContainingPackage.PackageID, this._info.ContainingPackage.PackageVersion), Array.Empty<object>());
+					return false;
+				}
+				return true;
+			}
+			catch (Exception e)
+			{
+				_logger.LogErrorEx("Fail to create OPK from uncompressed file:" + this._info.ContainingPackage.PackageID, e);
+			}
+			return false;
+		}
+
+		// Token: 0x06000265 RID: 613 RVA: 0x00013494 File Offset: 0x00011694
+		private bool ValidateOPKFromDiff(string outputFile)
+		{
+			try
+			{
+				using (new ZipFile(outputFile))
+				{
+				}
+			}
+			catch
+			{
+				return false;
+			}
+			return true;
+		}
+
+		// Token: 0x06000266 RID: 614 RVA: 0x000134D4 File Offset: 0x000116D4
+		private bool StoreExistingOPKAsUnCompressed(string existingOPK, string tempFolder, out string unCompressedOPKPackage)
+		{
+			unCompressedOPKPackage = null;
+			try
+			{
+				string opkContentFolder = HelperCommonConfiguration.GenerateTempFolder(tempFolder, null, false);
+				FilesHelper.UnpackZip(existingOPK, opkContentFolder, false);
+				unCompressedOPKPackage = Path.Combine(tempFolder, "app_uncompress.pkg");
+				try
+				{
+					File.Delete(unCompressedOPKPackage);
+				}
+				catch
+				{
+				}
+				OpenMcdf.Utils.CreateCompoundFileForDirectory(opkContentFolder, unCompressedOPKPackage, true);
+				if (!File.Exists(unCompressedOPKPackage))
+				{
+					_logger.LogError("fail to create uncompressed package", Array.Empty<object>());
+					return false;
+				}
+				return true;
+			}
+			catch (Exception e)
+			{
+				_logger.LogErrorEx("Diff apply: existing uncompressed OPK error", e);
+			}
+			return false;
+		}
+
+		// Token: 0x06000267 RID: 615 RVA: 0x0001357C File Offset: 0x0001177C
+		private bool ExtractDiff(string zippedDiffFilePath, ref string unZippedDiff)
+		{
+			try
+			{
+				unZippedDiff = Path.ChangeExtension(zippedDiffFilePath, "");
+				unZippedDiff = unZippedDiff.Remove(unZippedDiff.Length - 1);
+				string temp = Path.GetDirectoryName(zippedDiffFilePath);
+				Nsis7zRemote.Extract(zippedDiffFilePath, temp);
+				if (!File.Exists(unZippedDiff))
+				{
+					_logger.LogWarning("fail to extract diff file  (expected file not found): " + unZippedDiff, Array.Empty<object>());
+					return false;
+				}
+			}
+			catch (Exception e)
+			{
+				_logger.LogErrorEx("Error extracting package diff file", e);
+				return false;
+			}
+			return true;
+		}
+
+		// Token: 0x06000268 RID: 616 RVA: 0x00013620 File Offset: 0x00011820
+		private void UpdateProgress(int progressPercentage)
+		{
+			this._progressCB(this._info, this._info.DownloadUrl, new ProgressChangedEventArgs(progressPercentage, null));
+		}
+
+		// Token: 0x06000269 RID: 617 RVA: 0x00013640 File Offset: 0x00011840
+		private void ReportDiffError(PackageDiffDownloader.ErrorCode errorCode)
+		{
+		}
+
+		// Token: 0x0600026A RID: 618 RVA: 0x00013644 File Offset: 0x00011844
+		private static bool ValidateDiff(string diffFilePath, string md5)
+		{
+			if (string.IsNullOrEmpty(md5))
+			{
+				return true;
+			}
+			string hashFromFile = FilesHelper.GetMD5HashFromFile(diffFilePath);
+			if (md5.Equals(hashFromFile, StringComparison.InvariantCultureIgnoreCase))
+			{
+				return true;
+			}
+			_logger.LogError(string.Format("diff file error, invalid checksum {0} [{1}]", hashFromFile, md5), Array.Empty<object>());
+			return false;
+		}
+
+		// Token: 0x040000FD RID: 253
+		private static readonly ILogger _logger = LogHelper.GetLogger(false);
+
+		// Token: 0x040000FE RID: 254
+		private IIxneviaTrackingService _trackingService;
+
+
+		// Token: 0x040000FF RID: 255
+		private readonly PackageFileInfo _info;
+
+		// Token: 0x04000100 RID: 256
+		private readonly string _tragetCacheFilePath;
+
+		// Token: 0x04000101 RID: 257
+		private readonly PackageDownloadHelper.OnFileProgressDelegate _progressCB;
+
+		// Token: 0x04000102 RID: 258
+		private readonly PackageDownloadHelper.OnFileCompleteDelegate _completCB;
+
+		// Token: 0x02000033 RID: 51
+		private enum ErrorCode
+		{
+			// Token: 0x04000104 RID: 260
+			DownloadException,
+			// Token: 0x04000105 RID: 261
+			DownloadDiffFailure,
+			// Token: 0x04000106 RID: 262
+			DiffFileValidationError,
+			// Token: 0x04000107 RID: 263
+			DiffFileExtractError,
+			// Token: 0x04000108 RID: 264
+			DiffFileInvalidUncompressedOPKError,
+			// Token: 0x04000109 RID: 265
+			ApplyDiffFailure,
+			// Token: 0x0400010A RID: 266
+			CreateOPKFromPackageFailure,
+			// Token: 0x0400010B RID: 267
+			ExtractOPKFromDiffFailure,
+			// Token: 0x0400010C RID: 268
+			ApplyDiffException
+		}
+	}
+}
