@@ -171,7 +171,7 @@ namespace Ixnevia.ExtensionsUpdate
                     }
 
                     // Phasing only replaces the main package file; without one nothing is applied.
-                    file = this.Files.FirstOrDefault(x => x.Key == ePackageFileType.kPackageFile).Value;
+                    file = this.Files.FirstOrDefault(x => x.Key == ePackageFileType.Content).Value;
                     return file != null;
                 }
                 catch
