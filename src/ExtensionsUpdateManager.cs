@@ -233,6 +233,7 @@ namespace Ixnevia.ExtensionsUpdate
                     {
                         s_Logger.LogInfo("Failed to download updated data {0} times. Aborting and trying again in {1:00}:{2:00}:{3:00} hours", m_NumberOfRetries, m_NextCheckDelay.Hours, m_NextCheckDelay.Minutes, m_NextCheckDelay.Seconds);
                         m_UpdateState = eUpdateState.WaitingForNextCheck;
+                        m_CurrentAttempt = 0;
                         m_Timer.Interval = m_NextCheckDelay.TotalMilliseconds;
                     }
                 }
