@@ -79,6 +79,8 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                                 Directory.Delete(Path.Combine(packageDIrInfo.FullName, localMax.ToString()), true);
                                 localMax = ver;
                             }
+                            else if (ver < localMax)
+                                Directory.Delete(dir, true);
                         }
                         catch (IOException)
                         {
