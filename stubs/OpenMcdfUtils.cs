@@ -22,15 +22,13 @@ namespace OpenMcdf
                 using (var stream = storage.CreateStream(Path.GetFileName(file)))
                     source.CopyTo(stream);
             }
-            if (!recursive)
-                return;
-            foreach (var subFolder in Directory.GetDirectories(folder).OrderBy(f => f, StringComparer.Ordinal))
+            if (recursive)
             {
-                var child = storage.CreateStorage(Path.GetFileName(subFolder));
-                // No times, as on the root: the same folder always gives the same compound file.
-                child.CreationFileTime = child.ModifiedFileTime = 0;
-                addFolder(child, subFolder, true);
+                foreach (var subFolder in Directory.GetDirectories(folder).OrderBy(f => f, StringComparer.Ordinal))
+                    addFolder(storage.CreateStorage(Path.GetFileName(subFolder)), subFolder, true);
             }
+            // Storages keep no times, so the same folder always gives the same compound file.
+            storage.CreationFileTime = storage.ModifiedFileTime = 0;
         }
 
         public static void ExtractCompoundFileToDirectory(string compoundFile, string folder, bool overwrite)
