@@ -82,6 +82,18 @@ namespace Ixnevia.ExtensionsUpdate.Tests
 
         public string Write(string path, string text) => Write(path, Encoding.UTF8.GetBytes(text));
 
+        /// <summary>
+        /// A package: a zip holding one manifest with this text.
+        /// </summary>
+        public static byte[] Zip(string manifest)
+        {
+            var packed = new MemoryStream();
+            using (var zip = new ZipArchive(packed, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+                writer.Write(manifest);
+            return packed.ToArray();
+        }
+
         public void WriteCatalogue(bool gzipped, params object[] extensions)
         {
             string json = JsonConvert.SerializeObject(new { Extensions = extensions });
@@ -105,7 +117,7 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             return new
             {
                 UID = uid, Version = version, Type = type, DockButtonTitle = uid,
-                DownloadURL = Url($"files/{uid}/app.opk"), Md5 = Write($"files/{uid}/app.opk", "package " + uid + " " + version),
+                DownloadURL = Url($"files/{uid}/app.opk"), Md5 = Write($"files/{uid}/app.opk", Zip("package " + uid + " " + version)),
                 IconRegularURL = Url($"files/{uid}/icon.png"), IconMouseOverURL = Url($"files/{uid}/icon_hover.png"),
             };
         }
