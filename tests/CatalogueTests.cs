@@ -45,23 +45,27 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             client.Params.IntParams[eSystemParamTypeInt.UM_NextCheckDelayInSeconds] = 2;
             client.Params.IntParams[eSystemParamTypeInt.EU_NumberOfRetries] = 2;
             var clock = Stopwatch.StartNew();
-            var attempts = new List<double>();
+            var starts = new List<double>();
+            var ends = new List<double>();
 
             client.RunManager();
-            while (attempts.Count < 4 && clock.Elapsed < TimeSpan.FromSeconds(10))
+            while (starts.Count < 4 && clock.Elapsed < TimeSpan.FromSeconds(12))
             {
-                if (client.Served(GzipGet + " 404") > attempts.Count)
-                    attempts.Add(clock.Elapsed.TotalSeconds);
+                // An attempt asks the gzip URL first and the plain fallback (the second plain request) last.
+                if (client.Served(GzipGet + " 404") > starts.Count)
+                    starts.Add(clock.Elapsed.TotalSeconds);
+                if (client.Served("GET /" + TestClient.PlainPath + " 404") >= 2 * (ends.Count + 1))
+                    ends.Add(clock.Elapsed.TotalSeconds);
                 Thread.Sleep(10);
             }
             // Long waits again, for the rest of the run.
             client.Params.IntParams[eSystemParamTypeInt.UM_CoolDownDelayInSeconds] = 3600;
             client.Params.IntParams[eSystemParamTypeInt.UM_NextCheckDelayInSeconds] = 3600;
 
-            Assert.Equal(4, attempts.Count);
-            Assert.InRange(attempts[1] - attempts[0], 0.7, 1.5); // cool-down
-            Assert.InRange(attempts[2] - attempts[1], 1.7, 2.5); // retries used up: next-check delay
-            Assert.InRange(attempts[3] - attempts[2], 0.7, 1.5); // a new round starts with the cool-down
+            Assert.Equal(4, starts.Count);
+            Assert.InRange(starts[1] - ends[0], 0.7, 1.5); // cool-down
+            Assert.InRange(starts[2] - ends[1], 1.7, 2.5); // retries used up: next-check delay
+            Assert.InRange(starts[3] - ends[2], 0.7, 1.5); // a new round starts with the cool-down
         }
 
         [Fact]

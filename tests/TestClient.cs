@@ -38,6 +38,12 @@ namespace Ixnevia.ExtensionsUpdate.Tests
         public readonly SettingsPageCache PageCache = new SettingsPageCache();
         public readonly IxneviaServerService Analytics = new IxneviaServerService();
 
+        static TestClient()
+        {
+            // The store server shares this process's thread pool with the downloads that block on it.
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         public TestClient()
         {
             Directory.CreateDirectory(Store);
