@@ -49,18 +49,21 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             var ends = new List<double>();
 
             client.RunManager();
-            while (starts.Count < 4 && clock.Elapsed < TimeSpan.FromSeconds(12))
+            while (ends.Count < 4 && clock.Elapsed < TimeSpan.FromSeconds(12))
             {
-                // An attempt asks the gzip URL first and the plain fallback (the second plain request) last.
+                // An attempt reads its delays, then asks the gzip URL first and the plain fallback (the second plain request) last.
                 if (client.Served(GzipGet + " 404") > starts.Count)
                     starts.Add(clock.Elapsed.TotalSeconds);
                 if (client.Served("GET /" + TestClient.PlainPath + " 404") >= 2 * (ends.Count + 1))
                     ends.Add(clock.Elapsed.TotalSeconds);
+                // Once the third attempt has read its delays, long waits again, so that the fourth sets no timer that fires in a later test.
+                if (starts.Count == 3)
+                {
+                    client.Params.IntParams[eSystemParamTypeInt.UM_CoolDownDelayInSeconds] = 3600;
+                    client.Params.IntParams[eSystemParamTypeInt.UM_NextCheckDelayInSeconds] = 3600;
+                }
                 Thread.Sleep(10);
             }
-            // Long waits again, for the rest of the run.
-            client.Params.IntParams[eSystemParamTypeInt.UM_CoolDownDelayInSeconds] = 3600;
-            client.Params.IntParams[eSystemParamTypeInt.UM_NextCheckDelayInSeconds] = 3600;
 
             Assert.Equal(4, starts.Count);
             Assert.InRange(starts[1] - ends[0], 0.7, 1.5); // cool-down

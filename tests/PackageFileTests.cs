@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -131,7 +132,14 @@ namespace Ixnevia.ExtensionsUpdate.Tests
                 request.Ask(manager, package.Files[ePackageFileType.Content]);
 
             foreach (var request in requests)
-                Assert.ThrowsAny<Exception>(() => request.File);
+            {
+                // The download's own error, not the timeout of a callback that never came.
+                var error = Assert.ThrowsAny<Exception>(() => request.File);
+                if (failure == "wrong md5")
+                    Assert.Equal("MD5 mismatch", error.Message);
+                else
+                    Assert.Equal(WebExceptionStatus.ProtocolError, Assert.IsType<WebException>(error).Status);
+            }
             Assert.False(Directory.Exists(Path.Combine(client.Cache, "app.one")));
         }
 
@@ -231,15 +239,17 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             using var client = new TestClient();
             var manager = client.NewManager();
             string package = Path.Combine(client.Cache, "app.one");
-            // The newest first, then older ones until one of them is listed after it.
-            Directory.CreateDirectory(Path.Combine(package, "9.0.0"));
-            for (int minor = 0; minor < 3 || Path.GetFileName(Directory.GetDirectories(package).Last()) == "9.0.0"; minor++)
+            // Older folders made before and after the newest, named before and after it, so that by name,
+            // by creation or newest first one is listed after it; in any other order, more until one is.
+            Directory.CreateDirectory(Path.Combine(package, "9.0"));
+            Directory.CreateDirectory(Path.Combine(package, "10.0"));
+            for (int minor = 0; minor < 2 || (minor < 20 && Path.GetFileName(Directory.GetDirectories(package).Last()) == "10.0"); minor++)
                 Directory.CreateDirectory(Path.Combine(package, "1." + minor));
 
             manager.PackageDownloadHelper.DeleteOldCacheVersions();
 
             Assert.True(TestClient.WaitFor(() => Directory.GetDirectories(package).Length == 1));
-            Assert.True(Directory.Exists(Path.Combine(package, "9.0.0")));
+            Assert.True(Directory.Exists(Path.Combine(package, "10.0")));
         }
 
         [Fact]
