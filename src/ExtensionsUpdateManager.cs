@@ -304,7 +304,9 @@ namespace Ixnevia.ExtensionsUpdate
                 if (packages != null && packages.Count > 0)
                 {
                     PackagesInfo pkgsInfo = new PackagesInfo(packages.ToArray());
-                    parseAndRegisterDownloadedPackageData(pkgsInfo);
+                    // Lookups take the same lock, so they never see the map half rebuilt.
+                    lock (m_Packages)
+                        parseAndRegisterDownloadedPackageData(pkgsInfo);
 
                     // Cached content is released only after the packages were registered, so a
                     // failed parse can still fall back to invalidating it.
@@ -342,7 +344,7 @@ namespace Ixnevia.ExtensionsUpdate
             {
                 // Null content becomes an empty stream, giving zero packages instead of an
                 // exception.
-                using (MemoryStream strm = new MemoryStream(Encoding.ASCII.GetBytes(packageData ?? "")))
+                using (MemoryStream strm = new MemoryStream(Encoding.UTF8.GetBytes(packageData ?? "")))
                 {
                     using (StreamReader sr = new StreamReader(strm))
                     {
@@ -433,9 +435,8 @@ namespace Ixnevia.ExtensionsUpdate
                     s_Logger.LogError("Skipping extension " + pkgInfo.UID);
                     continue;
                 }
-                // Add throws on a duplicate PackageID; the exception bubbles to
-                // downloadUpdatedPackageData, which invalidates the cache and retries.
-                m_Packages.Add(marketingPackage.PackageID, marketingPackage);
+                // A duplicate PackageID replaces the earlier entry.
+                m_Packages[marketingPackage.PackageID] = marketingPackage;
             }
         }
 
@@ -465,7 +466,10 @@ namespace Ixnevia.ExtensionsUpdate
             if (result != null)
                 return result;
 
-            if (!m_Packages.TryGetValue(i_PackageID, out result))
+            bool found;
+            lock (m_Packages)
+                found = m_Packages.TryGetValue(i_PackageID, out result);
+            if (!found)
             {
                 if (!Extensions.Extensions.IsKnownIxneviaAppBuiltIn(i_PackageID))
                 {
@@ -510,13 +514,16 @@ namespace Ixnevia.ExtensionsUpdate
             {
                 onDone = (Action<bool>)data;
                 var didUpdate = tryUpdate(true);
-                onDone(didUpdate);
+                var callback = onDone;
+                onDone = null;
+                callback(didUpdate);
             }
             catch (Exception ex)
             {
                 s_Logger.LogErrorEx("updateAsync error", ex);
                 // onDone is set before tryUpdate runs, so a failure inside the update still
-                // reports false; if the cast itself failed, no callback is made.
+                // reports false; it is cleared before the callback runs, so a callback that
+                // throws is not called again; if the cast itself failed, no callback is made.
                 if (onDone != null) // defined before it throws
                 {
                     onDone(false); // args: 'didUpdate = false' 
@@ -526,7 +533,7 @@ namespace Ixnevia.ExtensionsUpdate
 
         /// <summary>
         /// Downloads every file of the package into a new temp folder and returns it, or null after
-        /// deleting it when a checksum mismatches.
+        /// deleting it when a file fails to download or a checksum mismatches.
         /// </summary>
         public string UpdatePackage(PackageInfo i_PackageInfo)
         {
@@ -537,21 +544,21 @@ namespace Ixnevia.ExtensionsUpdate
             bool wasSuccess = true;
             foreach (var file in i_PackageInfo.Files)
             {
-                // A failed download is skipped without marking failure, so the returned folder can
-                // lack that file.
+                // A failed download fails the whole package.
                 string filePath = downloadSpecificFileSync(file.Value.DownloadUrl);
 
                 if (filePath != null)
                 {
-                    // Files without an MD5 are accepted unchecked; the comparison ignores case, so
-                    // upper- or lower-case hex both match.
-                    if (file.Value.MD5 != null)
+                    // Files without an MD5 (null or empty) are accepted unchecked; the comparison
+                    // ignores case, so upper- or lower-case hex both match.
+                    if (!string.IsNullOrEmpty(file.Value.MD5))
                     {
                         string filePathMD5 = FilesHelper.GetMD5HashFromFile(filePath);
                         if (!file.Value.MD5.Equals(filePathMD5, StringComparison.OrdinalIgnoreCase))
                         {
                             s_Logger.LogError("Wrong MD5 for file '{0}' of package '{1}' ({2}). Expected: {3}, was: {4}",
                                 file.Value.FileName, i_PackageInfo.ShortTitle, i_PackageInfo.PackageID, file.Value.MD5, filePathMD5);
+                            File.Delete(filePath);
                             wasSuccess = false;
                             break;
                         }
@@ -559,6 +566,11 @@ namespace Ixnevia.ExtensionsUpdate
 
                     string newPath = Path.Combine(tempDirectory, file.Value.FileName);
                     File.Move(filePath, newPath);
+                }
+                else
+                {
+                    wasSuccess = false;
+                    break;
                 }
             }
 

@@ -181,12 +181,13 @@ namespace Ixnevia.ExtensionsUpdate.Tests
         public void GetPackageInfo_FirstLookupSyncsAndGivesPackageWithItsFiles()
         {
             using var client = new TestClient();
-            client.WriteCatalogue(true, client.App("app.one", "1.2.0"));
+            client.WriteCatalogue(true, client.App("app.one", "1.2.0", title: "Café Ünïcode"));
             var manager = client.RunManager();
 
             var package = manager.GetPackageInfo("app.one");
 
             Assert.Equal(new Version(1, 2, 0), package.PackageVersion);
+            Assert.Equal("Café Ünïcode", package.Title);
             Assert.Equal(new[] { ePackageFileType.Content, ePackageFileType.MouseOver, ePackageFileType.Regular }, package.Files.Keys);
             Assert.Equal(TestClient.Url("files/app.one/app.opk"), package.Files[ePackageFileType.Content].DownloadUrl);
             Assert.Equal("icon_hover.png", package.Files[ePackageFileType.MouseOver].FileName);
@@ -236,6 +237,20 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.Equal(new Version(1, 1, 0, 7), manager.GetPackageInfo("app.one").PackageVersion);
             Assert.Equal(new Version(1, 1, 0, 7), manager.GetPackageInfo("app.one").PackageVersion);
             Assert.Equal(1, client.Served("GET /extensions/app.one/beta 200"));
+        }
+
+        [Fact]
+        public void ExtensionDataFile_InvalidateFetchesAgain()
+        {
+            using var client = new TestClient();
+            client.Write("extensions/app.one/beta", "first");
+            var dataFile = new ExtensionDataFile("app.one", "beta", client.Settings);
+            Assert.Equal("first", dataFile.GetLatest());
+            client.Write("extensions/app.one/beta", "second");
+
+            dataFile.Invalidate();
+
+            Assert.Equal("second", dataFile.GetLatest());
         }
 
         [Fact]

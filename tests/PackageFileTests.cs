@@ -55,12 +55,17 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.Equal("hover app.one", File.ReadAllText(Path.Combine(folder, "icon_hover.png")));
         }
 
-        [Fact]
-        public void UpdatePackage_WrongMd5GivesNullAndNoFolder()
+        [Theory]
+        [InlineData("wrong md5")]
+        [InlineData("unreachable")]
+        public void UpdatePackage_WrongMd5OrFailedFileGivesNullAndNoFolder(string failure)
         {
             using var client = new TestClient();
             var (manager, package) = catalogue(client, client.App("app.one"));
-            client.Write("files/app.one/app.opk", "changed");
+            if (failure == "wrong md5")
+                client.Write("files/app.one/app.opk", "changed");
+            else
+                File.Delete(Path.Combine(client.Store, "files/app.one/icon.png"));
             string temp = Path.Combine(client.Root, "temp");
             Directory.CreateDirectory(temp);
             string oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
@@ -96,6 +101,34 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             again.Ask(manager, file);
             Assert.Equal(update.File, again.File);
             Assert.Equal(1, client.Served("GET /files/app.one/app.opk 200"));
+        }
+
+        [Fact]
+        public void PackageFiles_EmptyMd5IsNoChecksum()
+        {
+            using var client = new TestClient();
+            client.Write("files/app.one/app.zip", TestClient.Zip("package"));
+            var (manager, package) = catalogue(client, new { UID = "app.one", Version = "1.0.0", Type = "AppPackage", DownloadURL = TestClient.Url("files/app.one/app.zip"), Md5 = "" });
+            var request = new Request();
+
+            Assert.NotNull(manager.UpdatePackage(package));
+            request.Ask(manager, package.Files[ePackageFileType.Content]);
+
+            Assert.Equal(Path.Combine(client.Cache, "app.one", "1.0.0", "app.zip"), request.File);
+        }
+
+        [Fact]
+        public void PackageFiles_FailedMoveIntoCacheIsAnError()
+        {
+            using var client = new TestClient();
+            var (manager, package) = catalogue(client, client.App("app.one"));
+            // A folder stands where the file should land.
+            Directory.CreateDirectory(Path.Combine(client.Cache, "app.one", "1.0.0", "app.opk"));
+            var request = new Request();
+
+            request.Ask(manager, package.Files[ePackageFileType.Content]);
+
+            Assert.IsAssignableFrom<IOException>(Assert.ThrowsAny<Exception>(() => request.File));
         }
 
         [Fact]

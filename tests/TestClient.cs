@@ -116,13 +116,13 @@ namespace Ixnevia.ExtensionsUpdate.Tests
         /// <summary>
         /// A catalogue entry, an Application by default, with its package file and icons in the store.
         /// </summary>
-        public object App(string uid, string version = "1.0.0", string type = "Application")
+        public object App(string uid, string version = "1.0.0", string type = "Application", string title = null)
         {
             Write($"files/{uid}/icon.png", "regular " + uid);
             Write($"files/{uid}/icon_hover.png", "hover " + uid);
             return new
             {
-                UID = uid, Version = version, Type = type, DockButtonTitle = uid,
+                UID = uid, Version = version, Type = type, DockButtonTitle = title ?? uid,
                 DownloadURL = Url($"files/{uid}/app.opk"), Md5 = Write($"files/{uid}/app.opk", Zip("package " + uid + " " + version)),
                 IconRegularURL = Url($"files/{uid}/icon.png"), IconMouseOverURL = Url($"files/{uid}/icon_hover.png"),
             };

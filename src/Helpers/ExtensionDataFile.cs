@@ -54,9 +54,9 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 
         public void Invalidate()
         {
-            // Only the JSON is cleared and the timestamp is kept, so until the two-minute window
-            // passes GetLatest returns an empty string instead of downloading.
+            // The timestamp is cleared with the JSON, so the next GetLatest downloads again.
             _inMemoryFallback.Json = "";
+            _inMemoryFallback._localLastModified = DateTime.MinValue;
         }
 
         private DateTime GetCacheLastModified()
@@ -148,11 +148,9 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                 s_Logger.LogErrorEx(
                     "Failed to download plain",
                     exc);
-                // The 404 check compares the exact English WebException message, so a localized
-                // framework message would not match and the channel would stay unchanged.
-                if ((exc != null &&
-                     !string.IsNullOrEmpty(exc.Message))
-                    && exc.Message.Equals("The remote server returned an error: (404) Not Found."))
+                // The 404 check reads the response's status code, whatever the framework's language.
+                if ((exc as WebException)?.Response is HttpWebResponse response &&
+                    response.StatusCode == HttpStatusCode.NotFound)
                 {
                     s_Logger.LogInfo("Channel {0} does not exist for app {1}, resetting to default channel", _channel,
                         _uid);

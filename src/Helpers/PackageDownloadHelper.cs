@@ -284,6 +284,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
         async Task DownloadFile(PackageFileInfo info, string downloadURL, string cacheFilePath, string targetPath,
             OnFileProgressDelegate progressCB, OnFileCompleteDelegate compelteCB)
         {
+            bool completed = false;
             try
             {
                 using (WebClient client = new WebClient())
@@ -297,6 +298,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                     localCompletedHandler = delegate (object sender, AsyncCompletedEventArgs e)
                     {
                         //compelte
+                        completed = true;
                         compelteCB(info, cacheFilePath, downloadURL, targetPath, e);
                         ((WebClient)sender).DownloadFileCompleted -= localCompletedHandler;
                         ((WebClient)sender).DownloadProgressChanged -= localProgressHandler;
@@ -319,8 +321,10 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
             catch (Exception ex)
             {
                 _logger.LogErrorEx("Download file error:" + downloadURL, ex);
-                compelteCB?.Invoke(info, cacheFilePath, downloadURL, targetPath,
-                    new AsyncCompletedEventArgs(ex, true, null));
+                // The completed event has already reported a failed or cancelled download.
+                if (!completed)
+                    compelteCB?.Invoke(info, cacheFilePath, downloadURL, targetPath,
+                        new AsyncCompletedEventArgs(ex, true, null));
             }
         }
 
@@ -405,6 +409,9 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                 lock (m_CurrentlyDownloadingUrls)
                 {
                     m_CurrentlyDownloadingUrls.TryGetValue(downloadurl, out subscribers);
+                    // A copy, since a new request may add to the list while progress is reported.
+                    if (subscribers != null)
+                        subscribers = new List<FileDownloadEvents>(subscribers);
                 }
                 if (LogHelper.LogVerboseEnabled)
                 {
@@ -453,7 +460,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                     if (e.Error == null && !e.Cancelled)
                     {
                         // Check MD5 if provided
-                        if (i_PackageFileInfo.MD5 != null)
+                        if (!string.IsNullOrEmpty(i_PackageFileInfo.MD5))
                         {
                             computedMD5 = FilesHelper.GetMD5HashFromFile(tempPath);
                             BadMD5 = !i_PackageFileInfo.MD5.Equals(computedMD5, StringComparison.OrdinalIgnoreCase);
@@ -475,10 +482,14 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                 catch (Exception ex)
                 {
                     _logger.LogErrorEx($"Error while downloaded '{i_PackageFileInfo.DownloadUrl}' to '{tempPath}'. Moving to '{cacheFilePath}' and notifying {subscribers?.Count ?? 0} subscribers.", ex);
+                    e = new AsyncCompletedEventArgs(ex, false, null);
                 }
                 finally
                 {
                     m_CurrentlyDownloadingUrls.Remove(downloadurl);
+                    // Left only when the file was not moved into the cache.
+                    if (File.Exists(tempPath))
+                        File.Delete(tempPath);
 
                 }
             }
