@@ -14,10 +14,8 @@ using IxneVia.Client.CommonUtils.SharedFramework;
 
 namespace Ixnevia.ExtensionsUpdate.Helpers
 {
-	// Token: 0x02000032 RID: 50
 	internal class PackageDiffDownloader
 	{
-		// Token: 0x0600025F RID: 607 RVA: 0x000130A4 File Offset: 0x000112A4
 		public PackageDiffDownloader(PackageFileInfo info,
 			string tragetCacheFilePath,
 			PackageDownloadHelper.OnFileProgressDelegate progressCB,
@@ -31,7 +29,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			this._trackingService = trackingService;
 		}
 
-		// Token: 0x06000260 RID: 608 RVA: 0x00013108 File Offset: 0x00011308
 		public async Task<bool> TryToDownloadDiff(string cacheFolder)
 		{
 			string packageCachePath = string.Empty;
@@ -105,7 +102,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000261 RID: 609 RVA: 0x0001315C File Offset: 0x0001135C
 		private async Task<bool> DownloadDiffFile(string existingOPK, string fromVersion, PackageDiffInfo diffData)
 		{
 			if (LogHelper.LogVerboseEnabled)
@@ -178,7 +174,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000262 RID: 610 RVA: 0x000131B8 File Offset: 0x000113B8
 		private bool ApplyAndVerifyDiff(string existingOPK, string tempFolder, string downloadedFile, PackageDiffInfo diffData)
 		{
 			try
@@ -235,7 +230,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000263 RID: 611 RVA: 0x0001335C File Offset: 0x0001155C
 		private bool ApplyDiff(string existingOPK, string unpackDiffFile, string outputFile)
 		{
 			try
@@ -262,7 +256,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000264 RID: 612 RVA: 0x000133D8 File Offset: 0x000115D8
 		private bool CreateNewOPKFromUnCompressed(string unCompressOPK, string finalOPKFile, string tempFolder)
 		{
 			try
@@ -284,7 +277,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000265 RID: 613 RVA: 0x00013494 File Offset: 0x00011694
 		private bool ValidateOPKFromDiff(string outputFile)
 		{
 			try
@@ -300,7 +292,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return true;
 		}
 
-		// Token: 0x06000266 RID: 614 RVA: 0x000134D4 File Offset: 0x000116D4
 		private bool StoreExistingOPKAsUnCompressed(string existingOPK, string tempFolder, out string unCompressedOPKPackage)
 		{
 			unCompressedOPKPackage = null;
@@ -331,7 +322,6 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x06000267 RID: 615 RVA: 0x0001357C File Offset: 0x0001177C
 		private bool ExtractDiff(string zippedDiffFilePath, ref string unZippedDiff)
 		{
 			try
@@ -354,18 +344,15 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return true;
 		}
 
-		// Token: 0x06000268 RID: 616 RVA: 0x00013620 File Offset: 0x00011820
 		private void UpdateProgress(int progressPercentage)
 		{
 			this._progressCB(this._info, this._info.DownloadUrl, new ProgressChangedEventArgs(progressPercentage, null));
 		}
 
-		// Token: 0x06000269 RID: 617 RVA: 0x00013640 File Offset: 0x00011840
 		private void ReportDiffError(PackageDiffDownloader.ErrorCode errorCode)
 		{
 		}
 
-		// Token: 0x0600026A RID: 618 RVA: 0x00013644 File Offset: 0x00011844
 		private static bool ValidateDiff(string diffFilePath, string md5)
 		{
 			if (string.IsNullOrEmpty(md5))
@@ -381,45 +368,29 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			return false;
 		}
 
-		// Token: 0x040000FD RID: 253
 		private static readonly ILogger _logger = LogHelper.GetLogger(false);
 
-		// Token: 0x040000FE RID: 254
 		private IIxneviaTrackingService _trackingService;
 
 
-		// Token: 0x040000FF RID: 255
 		private readonly PackageFileInfo _info;
 
-		// Token: 0x04000100 RID: 256
 		private readonly string _tragetCacheFilePath;
 
-		// Token: 0x04000101 RID: 257
 		private readonly PackageDownloadHelper.OnFileProgressDelegate _progressCB;
 
-		// Token: 0x04000102 RID: 258
 		private readonly PackageDownloadHelper.OnFileCompleteDelegate _completCB;
 
-		// Token: 0x02000033 RID: 51
 		private enum ErrorCode
 		{
-			// Token: 0x04000104 RID: 260
 			DownloadException,
-			// Token: 0x04000105 RID: 261
 			DownloadDiffFailure,
-			// Token: 0x04000106 RID: 262
 			DiffFileValidationError,
-			// Token: 0x04000107 RID: 263
 			DiffFileExtractError,
-			// Token: 0x04000108 RID: 264
 			DiffFileInvalidUncompressedOPKError,
-			// Token: 0x04000109 RID: 265
 			ApplyDiffFailure,
-			// Token: 0x0400010A RID: 266
 			CreateOPKFromPackageFailure,
-			// Token: 0x0400010B RID: 267
 			ExtractOPKFromDiffFailure,
-			// Token: 0x0400010C RID: 268
 			ApplyDiffException
 		}
 	}
