@@ -11,6 +11,7 @@ using IxneVia.BL.Interfaces;
 using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using IxneVia.Client.CommonUtils.SharedFramework;
+using IxneVia.Client.CommonUtils.Utils;
 
 namespace Ixnevia.ExtensionsUpdate.Helpers
 {
@@ -35,15 +36,15 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			try
 			{
 				#region Parameter Validation
-				if (!IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.IsValid)
+				if (!CourgetteDiffHelper.IsValid)
 				{
-					_logger.LogWarning("Cannot fing courgette helper", Array.Empty<object>());
+					_logger.LogWarning("Cannot fing courgette helper");
 					return false;
 				}
 				packageCachePath = Path.Combine(cacheFolder, this._info.ContainingPackage.PackageID);
 				if (!Directory.Exists(packageCachePath))
 				{
-					_logger.LogWarning(string.Format("No package |{0}| cache folder", this._info.ContainingPackage.PackageID), Array.Empty<object>());
+					_logger.LogWarning(string.Format("No package |{0}| cache folder", this._info.ContainingPackage.PackageID));
 					return false;
 				}
 				var subFolders = Directory.EnumerateDirectories(packageCachePath);
@@ -53,7 +54,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				this._info.VersionsDiffs.TryGetValue(targetVersion, out versionDiffData);
 				if (versionDiffData == null)
 				{
-					_logger.LogWarning("No diff info found for package |" + targetVersion + "|", Array.Empty<object>());
+					_logger.LogWarning("No diff info found for package |" + targetVersion + "|");
 					return false;
 				}
 				#endregion
@@ -89,7 +90,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 					bool diffSuccess = await this.DownloadDiffFile(existingOPK, opkVersion, packageDiffInfo);
 					if (!diffSuccess)
 					{
-						_logger.LogWarning("Fail to download and apply diff, download full version", Array.Empty<object>());
+						_logger.LogWarning("Fail to download and apply diff, download full version");
 					}
 					return diffSuccess;
 				}
@@ -98,7 +99,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			{
 				_logger.LogWarningEx("error while download diff version: " + packageCachePath + ". download full version", e);
 			}
-			_logger.LogInfo(string.Format("Cant find cached OPK |{0}| for diff ", this._info.ContainingPackage.PackageID), Array.Empty<object>());
+			_logger.LogInfo(string.Format("Cant find cached OPK |{0}| for diff ", this._info.ContainingPackage.PackageID));
 			return false;
 		}
 
@@ -127,11 +128,10 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				using (WebClient client = new WebClient())
 				{
 					localCompletedHandler = null;
-					localProgressHandler = null;
-					localProgressHandler = new DownloadProgressChangedEventHandler(delegate (object sender, DownloadProgressChangedEventArgs e)
+					localProgressHandler = delegate (object sender, DownloadProgressChangedEventArgs e)
 					{
-						this.UpdateProgress((int)((double)e.ProgressPercentage * 0.5));
-					});
+						this.UpdateProgress((int)(e.ProgressPercentage * 0.5));
+					};
 					localCompletedHandler = delegate (object sender, AsyncCompletedEventArgs e)
 					{
 						downloaded = (!e.Cancelled && e.Error == null);
@@ -144,15 +144,15 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				}
 				if (!downloaded)
 				{
-					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DownloadDiffFailure);
+					this.ReportDiffError(ErrorCode.DownloadDiffFailure);
 					return false;
 				}
 				return this.ApplyAndVerifyDiff(existingOPK, tempFolder, dowloadTempPath, diffData);
 			}
-			catch (Exception e2)
+			catch (Exception ex)
 			{
-				this.ReportDiffError(PackageDiffDownloader.ErrorCode.DownloadException);
-				_logger.LogErrorEx("Download file error:" + diffData.Url, e2);
+				this.ReportDiffError(ErrorCode.DownloadException);
+				_logger.LogErrorEx("Download file error:" + diffData.Url, ex);
 			}
 			finally
 			{
@@ -179,9 +179,9 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			try
 			{
 				this.UpdateProgress(75);
-				if (!PackageDiffDownloader.ValidateDiff(downloadedFile, diffData.Md5))
+				if (!ValidateDiff(downloadedFile, diffData.Md5))
 				{
-					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileValidationError);
+					this.ReportDiffError(ErrorCode.DiffFileValidationError);
 					return false;
 				}
 				FileInfo diffFileInfo = new FileInfo(downloadedFile);
@@ -190,41 +190,41 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				{
 					if (!this.ExtractDiff(downloadedFile, ref diffUnZippedFile))
 					{
-						this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileExtractError);
+						this.ReportDiffError(ErrorCode.DiffFileExtractError);
 						return false;
 					}
 				}
 				else
 				{
 					diffUnZippedFile = downloadedFile;
-					_logger.LogWarning("skip extracting diff file '" + diffFileInfo.Name + "', file was not compressed", Array.Empty<object>());
+					_logger.LogWarning("skip extracting diff file '" + diffFileInfo.Name + "', file was not compressed");
 				}
 				string unCompressOPK;
 				if (!this.StoreExistingOPKAsUnCompressed(existingOPK, tempFolder, out unCompressOPK))
 				{
-					this.ReportDiffError(PackageDiffDownloader.ErrorCode.DiffFileInvalidUncompressedOPKError);
+					this.ReportDiffError(ErrorCode.DiffFileInvalidUncompressedOPKError);
 					return false;
 				}
 				string outputFile = Path.Combine(tempFolder, "uncompressed_newapp.pkg");
 				if (!this.ApplyDiff(unCompressOPK, diffUnZippedFile, outputFile))
 				{
-					this.ReportDiffError(PackageDiffDownloader.ErrorCode.ApplyDiffFailure);
+					this.ReportDiffError(ErrorCode.ApplyDiffFailure);
 					return false;
 				}
 				string finalOPKFile = Path.Combine(tempFolder, "app.opk");
 				if (!this.CreateNewOPKFromUnCompressed(outputFile, finalOPKFile, tempFolder))
 				{
-					this.ReportDiffError(PackageDiffDownloader.ErrorCode.CreateOPKFromPackageFailure);
+					this.ReportDiffError(ErrorCode.CreateOPKFromPackageFailure);
 					return false;
 				}
 				this.UpdateProgress(100);
-				_logger.LogInfo("successfully created file '" + finalOPKFile + "' from diff target: " + this._tragetCacheFilePath, Array.Empty<object>());
+				_logger.LogInfo("successfully created file '" + finalOPKFile + "' from diff target: " + this._tragetCacheFilePath);
 				this._completCB(this._info, this._tragetCacheFilePath, this._info.DownloadUrl, finalOPKFile, new AsyncCompletedEventArgs(null, false, null));
 				return true;
 			}
 			catch (Exception e)
 			{
-				this.ReportDiffError(PackageDiffDownloader.ErrorCode.ApplyDiffException);
+				this.ReportDiffError(ErrorCode.ApplyDiffException);
 				_logger.LogErrorEx("Apply package diff error: " + this._info.ContainingPackage.PackageID, e);
 			}
 			return false;
@@ -234,17 +234,17 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 		{
 			try
 			{
-				IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiffParams param = new IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiffParams
+				CourgetteDiffHelper.ApplyDiffParams param = new CourgetteDiffHelper.ApplyDiffParams
 				{
 					OutputFileMD5 = this._info.MD5
 				};
-				if (!IxneVia.Client.CommonUtils.Utils.CourgetteDiffHelper.ApplyDiff(existingOPK, unpackDiffFile, outputFile, param))
+				if (!CourgetteDiffHelper.ApplyDiff(existingOPK, unpackDiffFile, outputFile, param))
 				{
 					return false;
 				}
 				if (!File.Exists(outputFile))
 				{
-					_logger.LogError("Apply diff output file error", Array.Empty<object>());
+					_logger.LogError("Apply diff output file error");
 					return false;
 				}
 				return true;
@@ -265,7 +265,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				FilesHelper.PackZip(finalOPKFile, opkContentTempFolder, true);
 				if (!File.Exists(finalOPKFile))
 				{
-					_logger.LogError(string.Format("Fail creating opk [{0}] file from package [{1} -{2}]", finalOPKFile, this._info.ContainingPackage.PackageID, this._info.ContainingPackage.PackageVersion), Array.Empty<object>());
+					_logger.LogError(string.Format("Fail creating opk [{0}] file from package [{1} -{2}]", finalOPKFile, this._info.ContainingPackage.PackageID, this._info.ContainingPackage.PackageVersion));
 					return false;
 				}
 				return true;
@@ -310,7 +310,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				OpenMcdf.Utils.CreateCompoundFileForDirectory(opkContentFolder, unCompressedOPKPackage, true);
 				if (!File.Exists(unCompressedOPKPackage))
 				{
-					_logger.LogError("fail to create uncompressed package", Array.Empty<object>());
+					_logger.LogError("fail to create uncompressed package");
 					return false;
 				}
 				return true;
@@ -332,7 +332,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				Nsis7zRemote.Extract(zippedDiffFilePath, temp);
 				if (!File.Exists(unZippedDiff))
 				{
-					_logger.LogWarning("fail to extract diff file  (expected file not found): " + unZippedDiff, Array.Empty<object>());
+					_logger.LogWarning("fail to extract diff file  (expected file not found): " + unZippedDiff);
 					return false;
 				}
 			}
@@ -349,7 +349,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			this._progressCB(this._info, this._info.DownloadUrl, new ProgressChangedEventArgs(progressPercentage, null));
 		}
 
-		private void ReportDiffError(PackageDiffDownloader.ErrorCode errorCode)
+		private void ReportDiffError(ErrorCode errorCode)
 		{
 		}
 
@@ -364,7 +364,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 			{
 				return true;
 			}
-			_logger.LogError(string.Format("diff file error, invalid checksum {0} [{1}]", hashFromFile, md5), Array.Empty<object>());
+			_logger.LogError(string.Format("diff file error, invalid checksum {0} [{1}]", hashFromFile, md5));
 			return false;
 		}
 
