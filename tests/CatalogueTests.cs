@@ -18,7 +18,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
     {
         const string GzipGet = "GET /" + TestClient.GzipPath;
 
-        // J1
         [Fact]
         public void Run_FirstTickDownloadsCatalogueAndRaisesPackageInfoUpdated()
         {
@@ -91,7 +90,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.NotNull(manager.GetPackageInfo("app.one"));
         }
 
-        // J2
         [Fact]
         public async Task UpdateAsync_ReportsCurrentCatalogue()
         {
@@ -176,7 +174,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.False(manager.IsDownloadingUpdateInfo);
         }
 
-        // J3
         [Fact]
         public void GetPackageInfo_FirstLookupSyncsAndGivesPackageWithItsFiles()
         {
@@ -223,7 +220,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.Equal(1, client.Served(GzipGet + " 404"));
         }
 
-        // J4
         [Fact]
         public void GetPackageInfo_GivesChannelPackageAndKeepsItTwoMinutes()
         {

@@ -42,7 +42,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             return (manager, manager.GetPackageInfo("app.one"));
         }
 
-        // J5
         [Fact]
         public void UpdatePackage_DownloadsEveryFileIntoNewFolder()
         {
@@ -81,7 +80,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             }
         }
 
-        // J6
         [Fact]
         public void PackageFiles_LandInCacheAndCachedCopyIsServed()
         {
@@ -199,7 +197,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(client.Store, "files/app.one", file.FileName)), File.ReadAllBytes(cached));
         }
 
-        // J7
         private const string DiffUrlPath = "diffs/app.one/1.0.0_to_2.0.0.diff.zip";
 
         /// <summary>
@@ -265,7 +262,6 @@ namespace Ixnevia.ExtensionsUpdate.Tests
             Assert.Equal(1, client.Served("GET /files/app.one/app.opk 200"));
         }
 
-        // J8
         [Fact]
         public void DeleteOldCacheVersions_KeepsOnlyNewestVersionFolder()
         {
