@@ -18,15 +18,15 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 	internal class PackageDiffDownloader
 	{
 		public PackageDiffDownloader(PackageFileInfo info,
-			string tragetCacheFilePath,
+			string targetCacheFilePath,
 			PackageDownloadHelper.OnFileProgressDelegate progressCB,
-			PackageDownloadHelper.OnFileCompleteDelegate completCB,
+			PackageDownloadHelper.OnFileCompleteDelegate completeCB,
 			IIxneviaTrackingService trackingService)
 		{
 			this._info = info;
-			this._tragetCacheFilePath = tragetCacheFilePath;
+			this._targetCacheFilePath = targetCacheFilePath;
 			this._progressCB = progressCB;
-			this._completCB = completCB;
+			this._completeCB = completeCB;
 			this._trackingService = trackingService;
 		}
 
@@ -119,7 +119,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 				diffFileName = string.Format("{0}_to_{1}.diff.7z", fromVersion, this._info.ContainingPackage.PackageVersion);
 			}
 			string tempFolder = HelperCommonConfiguration.GenerateTempFolder(null, this._info.ContainingPackage.PackageID + "_diff", true);
-			string dowloadTempPath = Path.Combine(tempFolder, diffFileName);
+			string downloadTempPath = Path.Combine(tempFolder, diffFileName);
 			try
 			{
 				DownloadProgressChangedEventHandler localProgressHandler;
@@ -140,14 +140,14 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 					};
 					client.DownloadFileCompleted += localCompletedHandler;
 					client.DownloadProgressChanged += localProgressHandler;
-					await client.DownloadFileTaskAsync(diffData.Url, dowloadTempPath);
+					await client.DownloadFileTaskAsync(diffData.Url, downloadTempPath);
 				}
 				if (!downloaded)
 				{
 					this.ReportDiffError(ErrorCode.DownloadDiffFailure);
 					return false;
 				}
-				return this.ApplyAndVerifyDiff(existingOPK, tempFolder, dowloadTempPath, diffData);
+				return this.ApplyAndVerifyDiff(existingOPK, tempFolder, downloadTempPath, diffData);
 			}
 			catch (Exception ex)
 			{
@@ -218,8 +218,8 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 					return false;
 				}
 				this.UpdateProgress(100);
-				_logger.LogInfo("successfully created file '" + finalOPKFile + "' from diff target: " + this._tragetCacheFilePath);
-				this._completCB(this._info, this._tragetCacheFilePath, this._info.DownloadUrl, finalOPKFile, new AsyncCompletedEventArgs(null, false, null));
+				_logger.LogInfo("successfully created file '" + finalOPKFile + "' from diff target: " + this._targetCacheFilePath);
+				this._completeCB(this._info, this._targetCacheFilePath, this._info.DownloadUrl, finalOPKFile, new AsyncCompletedEventArgs(null, false, null));
 				return true;
 			}
 			catch (Exception e)
@@ -375,11 +375,11 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 
 		private readonly PackageFileInfo _info;
 
-		private readonly string _tragetCacheFilePath;
+		private readonly string _targetCacheFilePath;
 
 		private readonly PackageDownloadHelper.OnFileProgressDelegate _progressCB;
 
-		private readonly PackageDownloadHelper.OnFileCompleteDelegate _completCB;
+		private readonly PackageDownloadHelper.OnFileCompleteDelegate _completeCB;
 
 		private enum ErrorCode
 		{

@@ -59,11 +59,11 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
             {
                 foreach (string packagesSubfolder in Directory.GetDirectories(m_CachePath))
                 {
-                    var packageDIrInfo = new DirectoryInfo(packagesSubfolder);
+                    var packageDirInfo = new DirectoryInfo(packagesSubfolder);
 
                     Version localMax = null;
 
-                    foreach (string dir in Directory.GetDirectories(packageDIrInfo.FullName))
+                    foreach (string dir in Directory.GetDirectories(packageDirInfo.FullName))
                     {
                         try
                         {
@@ -76,7 +76,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                             if (ver > localMax)
                             {
                                 //delete
-                                Directory.Delete(Path.Combine(packageDIrInfo.FullName, localMax.ToString()), true);
+                                Directory.Delete(Path.Combine(packageDirInfo.FullName, localMax.ToString()), true);
                                 localMax = ver;
                             }
                             else if (ver < localMax)
@@ -176,7 +176,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
             {
                 if (shouldStartDownload)
                 {
-                    StartDownladPackage(info, isUpdate, cacheFilePath);
+                    StartDownloadPackage(info, isUpdate, cacheFilePath);
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
             }
         }
 
-        private async void StartDownladPackage(PackageFileInfo info, bool isUpdate, string cacheFilePath)
+        private async void StartDownloadPackage(PackageFileInfo info, bool isUpdate, string cacheFilePath)
         {
             if (info.VersionsDiffs == null || info.VersionsDiffs.Count == 0)
             {
@@ -282,7 +282,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
         }
 
         async Task DownloadFile(PackageFileInfo info, string downloadURL, string cacheFilePath, string targetPath,
-            OnFileProgressDelegate progressCB, OnFileCompleteDelegate compelteCB)
+            OnFileProgressDelegate progressCB, OnFileCompleteDelegate completeCB)
         {
             bool completed = false;
             try
@@ -297,9 +297,9 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
 
                     localCompletedHandler = delegate (object sender, AsyncCompletedEventArgs e)
                     {
-                        //compelte
+                        //complete
                         completed = true;
-                        compelteCB(info, cacheFilePath, downloadURL, targetPath, e);
+                        completeCB(info, cacheFilePath, downloadURL, targetPath, e);
                         ((WebClient)sender).DownloadFileCompleted -= localCompletedHandler;
                         ((WebClient)sender).DownloadProgressChanged -= localProgressHandler;
                     };
@@ -323,7 +323,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                 _logger.LogErrorEx("Download file error:" + downloadURL, ex);
                 // The completed event has already reported a failed or cancelled download.
                 if (!completed)
-                    compelteCB?.Invoke(info, cacheFilePath, downloadURL, targetPath,
+                    completeCB?.Invoke(info, cacheFilePath, downloadURL, targetPath,
                         new AsyncCompletedEventArgs(ex, true, null));
             }
         }

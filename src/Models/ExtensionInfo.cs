@@ -73,7 +73,7 @@ namespace Ixnevia.ExtensionsUpdate.Models
             {
                 // The last URL segment becomes the file name; e.g. ".../v2/app.zip" gives
                 // "app.zip". A null DownloadURL throws here and aborts the conversion.
-                var packageName = DownloadURL.Segments[DownloadURL.Segments.Length - 1];
+                var contentFileName = DownloadURL.Segments[DownloadURL.Segments.Length - 1];
 
                 var diffs = new VersionsDiffs();
                 if (Diff != null)
@@ -97,7 +97,7 @@ namespace Ixnevia.ExtensionsUpdate.Models
                         DownloadUrl = DownloadURL.ToString(),
                         ContainingPackage = package,
                         PackageFileType = ePackageFileType.Content,
-                        FileName = packageName,
+                        FileName = contentFileName,
                         MD5 = Md5,
                         VersionsDiffs = diffs.Count > 0 ? diffs : null
                     });
@@ -114,24 +114,24 @@ namespace Ixnevia.ExtensionsUpdate.Models
                 {
                     // Both icons are required for applications; losing either drops the whole
                     // package.
-                    var packageName = IconMouseOverURL.Segments[IconMouseOverURL.Segments.Length - 1];
+                    var mouseOverFileName = IconMouseOverURL.Segments[IconMouseOverURL.Segments.Length - 1];
                     package.Files.Add(ePackageFileType.MouseOver,
                         new PackageFileInfo()
                         {
                             DownloadUrl = IconMouseOverURL.ToString(),
                             ContainingPackage = package,
                             PackageFileType = ePackageFileType.MouseOver,
-                            FileName = packageName
+                            FileName = mouseOverFileName
                         });
 
-                    var packageName1 = IconRegularURL.Segments[IconRegularURL.Segments.Length - 1];
+                    var regularFileName = IconRegularURL.Segments[IconRegularURL.Segments.Length - 1];
                     package.Files.Add(ePackageFileType.Regular,
                         new PackageFileInfo()
                         {
                             DownloadUrl = IconRegularURL.ToString(),
                             ContainingPackage = package,
                             PackageFileType = ePackageFileType.Regular,
-                            FileName = packageName1
+                            FileName = regularFileName
                         });
                 }
                 catch (Exception ex)

@@ -79,7 +79,7 @@ namespace Ixnevia.ExtensionsUpdate
             /// Static, so the developer message is logged once per process rather than once per
             /// package.
             /// </summary>
-            private static bool didLogDevPahsing = false;
+            private static bool didLogDevPhasing = false;
             public void ApplyPhasingIfRelevant(Version localInstalledVersion, bool developer = false)
             {
                 if (PhaseInfo == null)
@@ -157,10 +157,10 @@ namespace Ixnevia.ExtensionsUpdate
                         return false;
                     }
 
-                    if (developer && !didLogDevPahsing)
+                    if (developer && !didLogDevPhasing)
                     {
                         s_Logger.LogInfo("PackageInfo - user is developer, Applying phasing automatically");
-                        didLogDevPahsing = true;
+                        didLogDevPhasing = true;
                     }
 
                     // A phased build that needs a newer client than the running one is never
