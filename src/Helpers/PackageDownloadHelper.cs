@@ -192,8 +192,7 @@ namespace Ixnevia.ExtensionsUpdate.Helpers
                 if (string.IsNullOrEmpty(ext) || ext != ".zip" && ext != ".opk")
                     return true;
 
-                var result = FilesHelper.TestZipFile(new FileInfo(cacheFilePath).FullName);
-                return result;
+                return FilesHelper.TestZipFile(new FileInfo(cacheFilePath).FullName);
             }
             catch (Exception ex)
             {
